@@ -180,7 +180,7 @@ namespace DriverBox {
         void Set(string stage, string title, string detail) {
             Stage = stage; Title = title; Detail = detail ?? ""; tips.SetToolTip(this, Detail); Invalidate();
         }
-        public void Ready(string tool, string detail) { Percentage = 0; Set("ready", tool, detail); }
+        public void Ready(string tool, string detail = "Нажмите кнопку запуска.") { Percentage = 0; Set("ready", tool, detail); }
         public void Device(string name, params string[] values) {
             // Pipes become ": " so assistive technology reads each entry as "name: value".
             deviceName = name; deviceValues = values; AccessibleName = name; AccessibleDescription = string.Join("; ", values).Replace("|", ": ");

@@ -47,6 +47,8 @@ namespace DriverBox {
         public string CurrentProv;
         public string CurrentInf;
         public List<string> HardwareIds = new List<string>();
+        public List<string> CompatibleIds = new List<string>();
+        public string Manufacturer;
         public InfPackage Package;
         public string Action;
     }
@@ -95,6 +97,17 @@ namespace DriverBox {
         public string FileName;
         public bool Builtin;
         public string Role;
+        public string Size;
+    }
+    internal sealed class DriverArchiveRecord {
+        public string File;
+        public bool Enabled;
+    }
+    internal sealed class DriverArchiveSuggestion {
+        public DeviceItem Device;
+        public DriverArchiveRecord Archive;
+        public int Score;
+        public string Reason;
     }
 
     // "notebook" sheet background: solid fill with a 20px grid
@@ -201,6 +214,7 @@ namespace DriverBox {
         public static string ThemeFile { get { return Path.Combine(AppDir, "data", "theme.txt"); } }
         public static string WifiSettingsFile { get { return Path.Combine(AppDir, "data", "wifi.dat"); } }
         public static string UsageFile { get { return Path.Combine(AppDir, "data", "usage.dat"); } }
+        public static string LicenseFile { get { return Path.Combine(AppDir, "data", "license.dat"); } }
         public static string SafeName(string raw, int max = 48) {
             if (string.IsNullOrWhiteSpace(raw)) return "Unknown";
             var sb = new StringBuilder();

@@ -27,7 +27,7 @@ namespace DriverBox
         /// threads (16384/64 = 256 groups). Iterations must equal the loop count in ShaderSource,
         /// or Verify rejects every element.
         /// </summary>
-        const int Elements = 16384, Iterations = 256;
+        internal const int Elements = 16384, Iterations = 256;
         /// <summary>
         /// Each thread seeds its value from its dispatch index, so every dispatch writes identical
         /// values. The final buffer is therefore deterministic however many batches ran.

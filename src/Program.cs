@@ -10,8 +10,10 @@ namespace DriverBox {
         private const string SingleInstanceName = @"Global\DriverBox.SingleInstance";
 
         [STAThread]
-        static void Main() {
+        static void Main(string[] args) {
             AppDomain.CurrentDomain.AssemblyResolve += ResolveFromData;
+            // The Vulkan test's child process: no window, no mutex, only the stdin/stdout exchange.
+            if (args.Length == 1 && args[0] == GpuWorker.Argument) Environment.Exit(GpuWorker.ChildMain());
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);

@@ -257,6 +257,7 @@ var cpu = NewSection(DriverBox.WorkbenchTool.Cpu, "Процессор", null, fa
 				});
 			// A null guard means the button is enabled whenever nothing is running.
 			Add(memorySection, "Проверить память", RunMemory, null, "Запись и чтение выделенной памяти с резервом для Windows. Возможен файл подкачки. Стоп освобождает тестовые блоки.");
+			memorySection.Stack.AddRow(ramInfo);
 			gpuSection = NewSection(DriverBox.WorkbenchTool.Gpu, "Видеокарта", null, false, false, false);
 			gpuApi.Items.AddRange(new object[] { "DirectX 11", "Vulkan" });
 			gpuApi.SelectedIndex = 0;
@@ -284,6 +285,7 @@ var cpu = NewSection(DriverBox.WorkbenchTool.Cpu, "Процессор", null, fa
 			// Enables the test only when a real adapter object is selected, not one of the
 			// placeholder strings.
 			Add(gpuSection, "Стресс-тест", RunGpu, delegate { return gpuAdapters.SelectedItem is GpuTest.Adapter || gpuAdapters.SelectedItem is VulkanTest.Adapter; }, "Вычислительная нагрузка DirectX 11 или Vulkan. Возможен нагрев. Без разгона и изменения таймаутов Windows. Стоп прекращает новые задания. Остановка доступна кнопкой «Стоп».");
+			gpuSection.Stack.AddRow(gpuInfo);
 			// Result views are attached after all fields and buttons exist, because AttachResult
 			// sizes the view from the stack's height.
 			foreach (Section section in sections) AttachResult(section);
@@ -690,10 +692,10 @@ private void UpdateDeviceCard(Section section)
 			{
 				GpuTest.Adapter gpu = gpuAdapters.SelectedItem as GpuTest.Adapter;
 				VulkanTest.Adapter vulkanGpu = gpuAdapters.SelectedItem as VulkanTest.Adapter;
-				// The name comes from a DirectX adapter, otherwise from the item text when a
-				// non-placeholder item is selected. Vendor and device IDs are shown as 4-digit
+				// The name comes from a DirectX adapter, otherwise from a Vulkan adapter when one
+				// is selected. Vendor and device IDs are shown as 4-digit
 				// hex, e.g. 255 becomes 00FF.
-				section.Result.Device((gpu == null ? null : gpu.Name) ?? (gpuAdapters.SelectedIndex > 0 ? Convert.ToString(gpuAdapters.SelectedItem) : "Видеокарта не выбрана"),
+				section.Result.Device((gpu == null ? null : gpu.Name) ?? (vulkanGpu != null ? vulkanGpu.Name : "Видеокарта не выбрана"),
 					new[] { "API|" + (vulkanGpu == null ? Convert.ToString(gpuApi.SelectedItem) : "Vulkan " + vulkanGpu.Version), "Видеопамять|" + (gpu == null ? "не сообщена" : (gpu.DedicatedBytes / 1073741824.0).ToString("F1") + " ГиБ"),
 						"Время|" + gpuSeconds.Value.ToString() + " с", "Общая RAM|" + (gpu == null ? "нет данных" : (gpu.SharedBytes / 1073741824.0).ToString("F1") + " ГиБ"),
 						"Vendor ID|" + (gpu == null ? (vulkanGpu == null ? "нет данных" : vulkanGpu.Vendor.ToString("X4")) : gpu.Vendor.ToString("X4")), "Device ID|" + (gpu == null ? (vulkanGpu == null ? "нет данных" : vulkanGpu.Device.ToString("X4")) : gpu.Device.ToString("X4")) });

@@ -12,6 +12,10 @@ using System.Windows.Forms;
 
 namespace DriverBox
 {
+	/// <summary>
+	/// The eight workbench sections; the names are the icon kinds InterfaceIcons.Draw knows.
+	/// </summary>
+	internal enum WorkbenchTool { Image, Format, Repair, Smart, Disk, Cpu, Memory, Gpu }
 	internal sealed partial class ToolsPanel
 	{
 		/// <summary>
