@@ -173,7 +173,7 @@ namespace DriverBox
                             done += count;
                             percent((int)(done * 50 / length));
                         }
-                        device.Flush();
+                        device.Flush(true);
                         written.TransformFinalBlock(buffer, 0, 0);
                         device.Position = 0;
                         for (long done = 0; done < length;)
@@ -198,9 +198,9 @@ namespace DriverBox
         {
             if (!CanOverwrite(disk) || volume == null || volume.DiskNumber != disk.Number) throw new IOException("Форматировать можно только том внешнего незащищённого носителя.");
             List<string> output = new List<string>();
-            // /X dismounts the volume first; the new line answers the "press ENTER" prompt of
-            // removable media.
-            int code = RunTool("format.com", "\"" + (volume.Letter ?? volume.Path).TrimEnd('\\') + "\" /FS:FAT32 /Q /X /Y /V:DRIVERBOX", "\r\n", token, delegate(string line)
+            // /X dismounts the volume first; the "Y" line answers either the confirmation of a
+            // fixed disk or the "press ENTER" prompt of removable media.
+            int code = RunTool("format.com", "\"" + (volume.Letter ?? volume.Path).TrimEnd('\\') + "\" /FS:FAT32 /Q /X /Y /V:DRIVERBOX", "Y\r\n", token, delegate(string line)
             {
                 output.Add(line);
                 Match done = Regex.Match(line, @"(\d{1,3})\s*(%|percent|процент)", RegexOptions.IgnoreCase);
