@@ -3,13 +3,13 @@
  * stops the program; an unreachable server or a bad manifest lets it start.
  */
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Xml.Linq;
 
 namespace DriverBox {
     internal static class AppUpdate {
@@ -23,22 +23,11 @@ namespace DriverBox {
             public string url { get; set; }
         }
         public static bool EnforceMandatoryUpdate() {
-            Manifest required = Required(Setting("UpdateManifestUrl") ?? ManifestUrl, Assembly.GetExecutingAssembly().GetName().Version);
+            Manifest required = Required(ConfigurationManager.AppSettings["UpdateManifestUrl"] ?? ManifestUrl, Assembly.GetExecutingAssembly().GetName().Version);
             if (required == null) return true;
             MessageBox.Show("Эта версия DriverBox больше не поддерживается. Нужна версия " + required.version + ".\nСкачайте её: " + required.url,
                 "Обязательное обновление DriverBox", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return false;
-        }
-        /// <summary>
-        /// An appSettings value of DriverBox.exe.config, read as XML: System.Configuration would
-        /// refuse the file for Mono's dllmap lines.
-        /// </summary>
-        static string Setting(string key) {
-            try {
-                foreach (XElement add in XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Root.Elements("appSettings").Elements("add"))
-                    if ((string)add.Attribute("key") == key) return (string)add.Attribute("value");
-            } catch (Exception error) when (error is IOException || error is System.Xml.XmlException) { }
-            return null;
         }
         /// <summary>
         /// The manifest when it publishes a mandatory version newer than running, otherwise null.
@@ -53,7 +42,7 @@ namespace DriverBox {
                     Version published;
                     return manifest != null && manifest.mandatory && Version.TryParse(manifest.version, out published) && published > running ? manifest : null;
                 }
-            } catch (Exception error) when (error is WebException || error is IOException || error is ArgumentException || error is InvalidOperationException || error is NotSupportedException) {
+            } catch (Exception error) when (error is WebException || error is IOException || error is ArgumentException || error is InvalidOperationException || error is NotSupportedException || error is FormatException) {
                 return null;
             }
         }

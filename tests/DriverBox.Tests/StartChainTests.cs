@@ -103,6 +103,7 @@ namespace DriverBox.Tests
         [InlineData("{\"version\":\"1.2.0\",\"mandatory\":false,\"url\":\"https://example.test/setup.exe\"}", false)]
         [InlineData("{\"version\":\"1.0.0\",\"mandatory\":true,\"url\":\"https://example.test/setup.exe\"}", false)]
         [InlineData("{\"version\":\"0.9\",\"mandatory\":true,\"url\":\"https://example.test/setup.exe\"}", false)]
+        [InlineData("{\"version\":\"1.2.0\",\"mandatory\":\"yes\",\"url\":\"https://example.test/setup.exe\"}", false)]
         [InlineData("{\"version\": 1.2, mandatory", false)]
         public void OnlyANewerMandatoryVersionStopsTheStart(string manifest, bool stops)
         {
