@@ -33,7 +33,7 @@ namespace DriverBox
                 // Validate runs first, so an unsafe cabinet throws before ExtractCabTo is called.
                 CabSafety.Validate(cab);
                 ArchiveImport.ExtractCabTo(cab, root, null);
-                var packages = new List<object>();
+                var packages = new List<object>(); var verified = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (string inf in Directory.GetFiles(root, "*.inf", SearchOption.AllDirectories))
                 {
                     var package = InfParser.Read(inf);
@@ -66,6 +66,7 @@ namespace DriverBox
                                 }
                             }
                             if (!ok) throw new IOException("Kernel-подпись/принадлежность CAT не подтверждены: " + Path.GetFileName(payload));
+                            verified.Add(payload);
                         }
                     // The architecture is checked only after the signatures pass. An INF marked
                     // "mixed-or-unspecified" is accepted for any requested architecture.
@@ -75,6 +76,9 @@ namespace DriverBox
                     packages.Add(new { packageId = inf.Substring(root.Length + 1).Replace('\\', '/'), infSha256 = Digest(inf), signed = true, @class = package.Class, architecture = requestedArch, hardwareIds = package.HardwareIds, knownBrokenHardwareIds = new string[0], driverVersion = package.VersionText });
                 }
                 if (packages.Count == 0) throw new IOException("Нет INF для проверки.");
+                // A member outside every INF folder was checked by no catalog, so it fails the cabinet.
+                foreach (string member in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
+                    if (!verified.Contains(member) && !Path.GetExtension(member).Equals(".cat", StringComparison.OrdinalIgnoreCase)) throw new IOException("Kernel-подпись/принадлежность CAT не подтверждены: " + Path.GetFileName(member));
                 // The 8388608-character limit applies to the serialized output; a larger receipt
                 // throws.
                 var serializer = new JavaScriptSerializer { MaxJsonLength = 8388608 };

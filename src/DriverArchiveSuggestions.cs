@@ -64,9 +64,10 @@ namespace DriverBox {
             // and "nvidia" is classed intel. PCI and USB vendor IDs count the same as names.
             if (Regex.IsMatch(text, "intel|ven_8086|vid_8087")) return "intel";
             if (Regex.IsMatch(text, "nvidia|ven_10de")) return "nvidia";
-            // "amd" needs a separator or a string edge on both sides, so words that merely contain
-            // those letters don't match; "ati " needs a trailing space.
-            if (Regex.IsMatch(text, "(?:^|[_\\s-])amd(?:[_\\s-]|$)|ati |ven_1002|ven_1022")) return "amd";
+            // "amd" needs a separator or a string edge on both sides, and may end before an
+            // extension's dot, so words that merely contain those letters don't match; "ati "
+            // needs a trailing space.
+            if (Regex.IsMatch(text, "(?:^|[_\\s-])amd(?:[_\\s.-]|$)|ati |ven_1002|ven_1022")) return "amd";
             if (Regex.IsMatch(text, "realtek|ven_10ec|vid_0bda")) return "realtek";
             // These are plain substring tests, so a short keyword such as "via" also matches
             // inside longer words.
@@ -76,9 +77,10 @@ namespace DriverBox {
         private static string Kind(DeviceItem d, string text) {
             var cls = (d.Class ?? "").ToLowerInvariant();
             // Order matters: the Wi-Fi tests run before the generic net class, so a wireless card
-            // in class net gets WLAN prefixes. The returned string is used directly as a regex
-            // alternation in Find.
-            if (d.IsWifi || Regex.IsMatch(text, "wi-fi|wifi|wireless|wlan|cc_0280")) return "WLAN-WiFi|Net";
+            // in class net gets WLAN prefixes; "wireless" alone counts only in class net, as
+            // Bluetooth adapters, mice and keyboards carry it too. The returned string is used
+            // directly as a regex alternation in Find.
+            if (d.IsWifi || Regex.IsMatch(text, "wi-fi|wifi|wlan|cc_0280") || cls == "net" && text.Contains("wireless")) return "WLAN-WiFi|Net";
             if (Regex.IsMatch(text, "ethernet|cc_0200")) return "LAN|Net";
             if (cls == "net") return "LAN|Net|WLAN-WiFi";
             if (cls == "bluetooth" || text.Contains("bluetooth")) return "Bluetooth|wBluetooth";

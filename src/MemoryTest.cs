@@ -79,7 +79,7 @@ internal static class MemoryTest {
         const int Chunk = 64 * 1024;
         // Sizes must be multiples of 16 so the request splits into whole 16 MiB blocks.
         if (megabytes < 16 || megabytes > 1024 * 1024 || megabytes % 16 != 0 || seconds < 1 || seconds > 600)
-            throw new ArgumentOutOfRangeException("Выберите объём кратный 16 МиБ и длительность до 600 секунд.");
+            throw new ArgumentOutOfRangeException("megabytes", "Выберите объём кратный 16 МиБ и длительность до 600 секунд.");
         stop.ThrowIfCancellationRequested();
         Info start = ReadInfo();
         if (megabytes > start.MaximumMiB) throw new IOException("Сейчас доступно для теста до " + start.MaximumMiB + " МиБ с резервом Windows. Уменьшите объём.");

@@ -270,8 +270,9 @@ namespace DriverBox
                     // without logging a rejection.
                     if (box == null) continue;
                     // Automatic driver search must install a compatible package whose embedded version
-                    // is newer; an equal or older version is skipped.
-                    if (updatesOnly && (!Version.TryParse(device.CurrentVer, out Version currentVersion) || box.Version == null || box.Version <= currentVersion)) continue;
+                    // is newer; an equal or older version is skipped. An entry the user selected is
+                    // not held to this.
+                    if (updatesOnly && selected == null && (!Version.TryParse(device.CurrentVer, out Version currentVersion) || box.Version == null || box.Version <= currentVersion)) continue;
                     // If the driver was chosen from the index, reject any archive whose embedded INF
                     // does not carry that same version.
                     if (selected != null && box.VersionText != selected.version) throw new IOException("Версия пакета не соответствует выбранному обновлению.");

@@ -1,5 +1,5 @@
 /*
- * Collects auto-start entries from Run, RunOnce and policy Run keys in both registry views,
+ * Collects auto-start entries from Run, RunOnce and policy Run keys (machine keys in both views),
  * Winlogon Shell and Userinit values, per-user and common startup folders, auto-start services and
  * Task Scheduler tasks into one deduplicated, sorted list of Entry objects. Each removable entry
  * carries a SHA-256 Snapshot of its command, file bytes or task XML, taken when it is read. Remove
@@ -16,6 +16,7 @@ using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
@@ -76,8 +77,8 @@ internal static class StartupManager
       if(string.IsNullOrWhiteSpace(command))continue;
       bool enabled=true;
       // Replaces the last path segment, so "...\CurrentVersion\RunOnce" read in the 32-bit view
-      // becomes "...\CurrentVersion\StartupApproved\Run32".
-      string approved=path.Substring(0, path.LastIndexOf('\\')) + @"\StartupApproved\" + (view == RegistryView.Registry32 ? "Run32" : "Run");
+      // becomes "...\CurrentVersion\Explorer\StartupApproved\Run32".
+      string approved=path.Substring(0, path.LastIndexOf('\\')) + @"\Explorer\StartupApproved\" + (view == RegistryView.Registry32 ? "Run32" : "Run");
       using(RegistryKey approvedKey=baseKey.OpenSubKey(approved)){
        byte[] flags=approvedKey?.GetValue(name) as byte[];
        // A StartupApproved value of at least four bytes whose first byte is 3 or 7 marks the entry
@@ -131,8 +132,9 @@ internal static class StartupManager
  public static List<Entry> Read(bool includeWindows, Action<string> warning)
  {
   var entries=new List<Entry>();
+  // The per-user keys are shared by both registry views, so only machine keys are read twice.
   foreach(RegistryHive hive in new[]{RegistryHive.CurrentUser,RegistryHive.LocalMachine})
-   foreach(RegistryView view in new[]{RegistryView.Registry64,RegistryView.Registry32})
+   foreach(RegistryView view in hive==RegistryHive.LocalMachine?new[]{RegistryView.Registry64,RegistryView.Registry32}:new[]{RegistryView.Registry64})
    {
     foreach(string path in new[]{@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run",@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce",@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Explorer\Run"})
      ReadKey(entries,hive,view,path,false,warning);
@@ -143,7 +145,8 @@ internal static class StartupManager
   using(RegistryKey profiles=Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList")){
    // Only SIDs starting with S-1-5-21- are read, which covers domain and local accounts. Their
    // startup folders and Run keys under HKEY_USERS are read only for profiles whose hive is
-   // loaded.
+   // loaded; the current user's Run keys were already read as CurrentUser.
+   string self=WindowsIdentity.GetCurrent().User?.Value;
    if(profiles!=null)foreach(string sid in profiles.GetSubKeyNames())
     if(sid.StartsWith("S-1-5-21-",StringComparison.Ordinal))
     {
@@ -151,9 +154,9 @@ internal static class StartupManager
       string profile=Environment.ExpandEnvironmentVariables(Convert.ToString(user?.GetValue("ProfileImagePath")));
       if(!string.IsNullOrWhiteSpace(profile))ReadFolder(entries,Path.Combine(profile,@"AppData\Roaming\Microsoft\Windows\Start Menu\Programs\Startup"),warning);
      }
-     foreach(RegistryView view in new[]{RegistryView.Registry64,RegistryView.Registry32})
+     if(!string.Equals(sid,self,StringComparison.OrdinalIgnoreCase))
       foreach(string path in new[]{@"Software\Microsoft\Windows\CurrentVersion\Run",@"Software\Microsoft\Windows\CurrentVersion\RunOnce"})
-       ReadKey(entries,RegistryHive.Users,view,sid+@"\"+path,false,warning);
+       ReadKey(entries,RegistryHive.Users,RegistryView.Registry64,sid+@"\"+path,false,warning);
     }
   }
   try{
