@@ -172,7 +172,7 @@ namespace DriverBox
             try
             {
                 var files = Directory.GetFiles(Paths.DiagnosticsDir, "*.log");
-                Array.Sort<string>(files, (a, b) => File.GetLastWriteTimeUtc(a).CompareTo(File.GetLastWriteTimeUtc(b)));
+                Array.Sort(Array.ConvertAll(files, File.GetLastWriteTimeUtc), files);
                 for (int i = 0; i < files.Length - 30; i++)
                     File.Delete(files[i]);
             }
