@@ -10,43 +10,8 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Management;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
-using System.Diagnostics.CodeAnalysis;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Threading;
 using System.Windows.Forms;
-using WinFormsComboBoxStyle = System.Windows.Forms.ComboBoxStyle;
-using WinFormsMessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
-using WinFormsMessageBoxButtons = System.Windows.Forms.MessageBoxButtons;
-using WinFormsMessageBoxDefaultButton = System.Windows.Forms.MessageBoxDefaultButton;
-using WinFormsMessageBox = System.Windows.Forms.MessageBox;
-using WinFormsProgressBar = System.Windows.Forms.ProgressBar;
-using WinFormsTextBox = System.Windows.Forms.TextBox;
-using WinFormsAnchorStyles = System.Windows.Forms.AnchorStyles;
-using WinFormsControlStyles = System.Windows.Forms.ControlStyles;
-using WinFormsPadding = System.Windows.Forms.Padding;
-using WinFormsAutoSizeMode = System.Windows.Forms.AutoSizeMode;
-using WinFormsDockStyle = System.Windows.Forms.DockStyle;
-using WinFormsAutoScaleMode = System.Windows.Forms.AutoScaleMode;
-using WinFormsDrawMode = System.Windows.Forms.DrawMode;
-using WinFormsPaintEventHandler = System.Windows.Forms.PaintEventHandler;
-using WinFormsPaintEventArgs = System.Windows.Forms.PaintEventArgs;
-using WinFormsFormBorderStyle = System.Windows.Forms.FormBorderStyle;
-using WinFormsImage = System.Drawing.Image;
-using WinFormsTimer = System.Windows.Forms.Timer;
-using WinFormsDataFormats = System.Windows.Forms.DataFormats;
-using WinFormsDragDropEffects = System.Windows.Forms.DragDropEffects;
-using WinFormsDragEventArgs = System.Windows.Forms.DragEventArgs;
-using Microsoft.CSharp.RuntimeBinder;
-using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
-using RediffRuntimeHelpers = System.Runtime.CompilerServices.RuntimeHelpers;
-using SharpCompress.Archives.Rar;
-using SharpCompress.Common;
 
 namespace DriverBox {
     /// <summary>
@@ -73,20 +38,20 @@ namespace DriverBox {
             ColumnCount = 1;
             ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             AutoSize = true;
-            AutoSizeMode = WinFormsAutoSizeMode.GrowAndShrink;
-            Dock = WinFormsDockStyle.Top;
-            Padding = new WinFormsPadding(6);
-            Margin = WinFormsPadding.Empty;
+            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            Dock = DockStyle.Top;
+            Padding = new Padding(6);
+            Margin = Padding.Empty;
         }
         public void AddRow(Control control) {
             // RowCount++ yields the old count, so the control lands in the newly added last row.
             int row = RowCount++;
             RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            control.Anchor = WinFormsAnchorStyles.Top | WinFormsAnchorStyles.Left;
+            control.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             // Labels and panels also anchor right so they stretch across the column, while other
             // controls keep their natural width.
-            if (control is Label || control is Panel) control.Anchor |= WinFormsAnchorStyles.Right;
-            control.Margin = new WinFormsPadding(0, 0, 0, 4);
+            if (control is Label || control is Panel) control.Anchor |= AnchorStyles.Right;
+            control.Margin = new Padding(0, 0, 0, 4);
             Controls.Add(control, 0, row);
         }
         protected override void OnLayout(LayoutEventArgs e) {
@@ -124,8 +89,8 @@ namespace DriverBox {
         }
         public WorkbenchButton() {
             AutoSize = true;
-            AutoSizeMode = WinFormsAutoSizeMode.GrowAndShrink;
-            Padding = new WinFormsPadding(8, 2, 8, 2);
+            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            Padding = new Padding(8, 2, 8, 2);
             // Keeps short captions at least 72 by 26 even though GrowAndShrink would otherwise
             // shrink the button to its text.
             MinimumSize = new Size(72, 26);
@@ -133,13 +98,13 @@ namespace DriverBox {
             ForeColor = Ui.DialogFore;
         }
     }
-    internal sealed class WorkbenchProgress : WinFormsProgressBar {
+    internal sealed class WorkbenchProgress : ProgressBar {
         public WorkbenchProgress() {
             // UserPaint replaces the native bar drawing with OnPaint, and double buffering avoids
             // flicker on each value change.
-            SetStyle(WinFormsControlStyles.UserPaint | WinFormsControlStyles.OptimizedDoubleBuffer, true);
+            SetStyle(ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer, true);
         }
-        protected override void OnPaint(WinFormsPaintEventArgs e) {
+        protected override void OnPaint(PaintEventArgs e) {
             e.Graphics.Clear(Ui.HeaderLine);
             // Multiplying before dividing keeps integer math from truncating to zero, and the
             // range check avoids division by zero: width 200, range 0 to 100 and value 25 give 50
@@ -169,7 +134,7 @@ namespace DriverBox {
         public string Title { get; private set; } = "Устройство";
         public string Detail { get; private set; } = "Нажмите кнопку запуска.";
         public ToolTestView() {
-            SetStyle(WinFormsControlStyles.UserPaint | WinFormsControlStyles.ResizeRedraw | WinFormsControlStyles.AllPaintingInWmPaint | WinFormsControlStyles.OptimizedDoubleBuffer, true);
+            SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             BackColor = Ui.ListBack;
             ForeColor = Ui.DialogFore;
         }
@@ -259,7 +224,7 @@ namespace DriverBox {
         /// gives 15.
         /// </summary>
         int Px(double value) { return Math.Max(1, (int)Math.Round(value * Ui.Dpi(this) / 96.0)); }
-        protected override void OnPaint(WinFormsPaintEventArgs e) {
+        protected override void OnPaint(PaintEventArgs e) {
             base.OnPaint(e);
             Graphics g = e.Graphics;
             // The ready stage draws the device card instead of the stage view.
