@@ -174,11 +174,11 @@ internal sealed partial class ToolsPanel : UserControl
 				var kind = sections[e.Index].Kind;
 				// A thin line above the Repair and CPU entries splits the list into groups: image
 				// and format, then disk diagnostics, then hardware tests.
-				if (kind == DriverBox.WorkbenchTool.Repair || kind == DriverBox.WorkbenchTool.Cpu)
+				if (kind == WorkbenchTool.Repair || kind == WorkbenchTool.Cpu)
 				{
-					using (Pen outerSeparator = new Pen(Ui.HeaderLine))
+					using (Pen separator = new Pen(Ui.HeaderLine))
 					{
-						e.Graphics.DrawLine(outerSeparator, e.Bounds.Left + Px(8), e.Bounds.Top, e.Bounds.Right - Px(8), e.Bounds.Top);
+						e.Graphics.DrawLine(separator, e.Bounds.Left + Px(8), e.Bounds.Top, e.Bounds.Right - Px(8), e.Bounds.Top);
 					}
 				}
 				if (selected)
@@ -195,7 +195,7 @@ internal sealed partial class ToolsPanel : UserControl
 				// px and stops 6 px before the right edge, where it ends with an ellipsis if too
 				// long.
 				Rectangle icon = new Rectangle(e.Bounds.Left + Px(12), e.Bounds.Top + (e.Bounds.Height - Px(14)) / 2, Px(14), Px(14));
-				DriverBox.InterfaceIcons.Draw(e.Graphics, icon, selected ? accent : Ui.DialogMute, kind.ToString());
+				InterfaceIcons.Draw(e.Graphics, icon, selected ? accent : Ui.DialogMute, kind.ToString());
 				Color color = selected ? (dark ? Color.FromArgb(255, 183, 105) : Color.FromArgb(146, 69, 7)) : foreground;
 				TextRenderer.DrawText(e.Graphics, sections[e.Index].NavigationTitle, Font, new Rectangle(e.Bounds.X + Px(36), e.Bounds.Y, Math.Max(1, e.Bounds.Width - Px(42)), e.Bounds.Height), color, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
 				e.DrawFocusRectangle();
@@ -214,39 +214,39 @@ internal sealed partial class ToolsPanel : UserControl
 // cannot change under an operation.
 navigation.SelectedIndexChanged += delegate { SelectSection(navigation.SelectedIndex); };
 
-var diskImage = NewSection(DriverBox.WorkbenchTool.Image, "Запись образа", "Все данные на носителе будут стёрты.", true, false, true);
+var diskImage = NewSection(WorkbenchTool.Image, "Запись образа", "Все данные на носителе будут стёрты.", true, false, true);
 			Add(diskImage, "Записать образ…", delegate { WriteImage(diskImage); }, delegate { return CanWrite(diskImage); }, "Побайтовая запись. Обычный Windows ISO может не стать загрузочным.");
 
-var format = NewSection(DriverBox.WorkbenchTool.Format, "Форматирование", "Все файлы носителя будут удалены.", true, false, true);
+var format = NewSection(WorkbenchTool.Format, "Форматирование", "Все файлы носителя будут удалены.", true, false, true);
 			formatSection = format;
 			format.Stack.AddRow(formatNotice);
 			// Needs an overwritable disk with exactly one known volume, because Format picks the
 			// volume itself instead of letting the user choose.
 			Add(format, "Форматировать FAT32…", delegate { Format(format); }, delegate { return CanWrite(format) && FormatVolume(format) != null; });
 
-var repair = NewSection(DriverBox.WorkbenchTool.Repair, "Проверка и ремонт", null, true, true, false);
+var repair = NewSection(WorkbenchTool.Repair, "Проверка и ремонт", null, true, true, false);
 			// A check needs a volume that has a drive letter; the /f repair below additionally
 			// refuses protected disks.
 			Add(repair, "Проверить", delegate { Check(repair, false); }, delegate { return SelectedVolume(repair) != null && SelectedVolume(repair).Letter != null; }, "CHKDSK без исправления, в том числе системного тома.");
 			Add(repair, "Исправить /f…", delegate { Check(repair, true); }, delegate { return SelectedDisk(repair) != null && !SelectedDisk(repair).Protected && SelectedVolume(repair) != null && SelectedVolume(repair).Letter != null; }, "Изменяет файловую систему. Для защищённых дисков недоступно.");
 
-var smart = NewSection(DriverBox.WorkbenchTool.Smart, "SMART и здоровье", null, true, false, false);
+var smart = NewSection(WorkbenchTool.Smart, "SMART и здоровье", null, true, false, false);
 			Add(smart, "Проверить SMART", delegate { ReadSmart(smart); }, delegate { return SelectedDisk(smart) != null; }, "Разовая проверка, только чтение.");
 			// Report is filled by ReadSmart and cleared whenever the disk changes, so this button
 			// is enabled only after a successful read for the selected disk.
 			Add(smart, "Отчёт…", delegate { using (var report = SmartWindow(Disk(smart), smart.Report)) { report.ShowDialog(this); } }, delegate { return smart.Report != null; });
 
-var testing = NewSection(DriverBox.WorkbenchTool.Disk, "Скорость диска", null, true, true, false);
+var testing = NewSection(WorkbenchTool.Disk, "Скорость диска", null, true, true, false);
 			Field(testing, "Объём, МиБ", megabytes);
 			Add(testing, "Чтение…", delegate { ReadBenchmark(testing); }, delegate { return SelectedVolume(testing) != null && SelectedVolume(testing).Letter != null; }, "Чтение существующего файла. Может использоваться кэш Windows.");
 			Add(testing, "Запись + чтение…", delegate { Benchmark(testing); }, delegate { return SelectedVolume(testing) != null && SelectedVolume(testing).Letter != null; }, "Тест с отдельным временным файлом в выбранной папке.");
 
-var cpu = NewSection(DriverBox.WorkbenchTool.Cpu, "Процессор", null, false, false, false);
+var cpu = NewSection(WorkbenchTool.Cpu, "Процессор", null, false, false, false);
 			Field(cpu, "Секунды", seconds); Field(cpu, "Потоки", threads);
 			// Field values are copied on the UI thread before Run, so the worker never reads the
 			// controls.
-			Add(cpu, "Стресс-тест", delegate { int duration = (int)seconds.Value, count = (int)threads.Value; Run("Тест CPU…", token => ToolBenchmarks.Cpu(duration, count, token, new Action<int>(Percent), ReportBenchmark)); });
-			memorySection = NewSection(DriverBox.WorkbenchTool.Memory, "Оперативная память", null, false, false, false);
+			Add(cpu, "Стресс-тест", delegate { int duration = (int)seconds.Value, count = (int)threads.Value; Run("Тест CPU…", token => ToolBenchmarks.Cpu(duration, count, token, Percent, ReportBenchmark)); });
+			memorySection = NewSection(WorkbenchTool.Memory, "Оперативная память", null, false, false, false);
 			Field(memorySection, "Объём, МиБ", ramMegabytes);
 			Field(memorySection, "Секунды", ramSeconds);
 			tips.SetToolTip(ramMegabytes, "Память для проверки, МиБ. Часть ОЗУ остаётся Windows.");
@@ -258,7 +258,7 @@ var cpu = NewSection(DriverBox.WorkbenchTool.Cpu, "Процессор", null, fa
 			// A null guard means the button is enabled whenever nothing is running.
 			Add(memorySection, "Проверить память", RunMemory, null, "Запись и чтение выделенной памяти с резервом для Windows. Возможен файл подкачки. Стоп освобождает тестовые блоки.");
 			memorySection.Stack.AddRow(ramInfo);
-			gpuSection = NewSection(DriverBox.WorkbenchTool.Gpu, "Видеокарта", null, false, false, false);
+			gpuSection = NewSection(WorkbenchTool.Gpu, "Видеокарта", null, false, false, false);
 			gpuApi.Items.AddRange(new object[] { "DirectX 11", "Vulkan" });
 			gpuApi.SelectedIndex = 0;
 			InlineField(gpuSection, "API", gpuApi, false);
@@ -315,7 +315,7 @@ var cpu = NewSection(DriverBox.WorkbenchTool.Cpu, "Процессор", null, fa
 		/// refresh button; with volume also set, it adds a volume selector. external marks the
 		/// section external-only and changes the placeholder texts.
 		/// </summary>
-		private Section NewSection(DriverBox.WorkbenchTool kind, string title, string description, bool disk, bool volume, bool external)
+		private Section NewSection(WorkbenchTool kind, string title, string description, bool disk, bool volume, bool external)
 		{
 			var section = new Section { Kind = kind, Title = title, ExternalOnly = external, Page = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Ui.DialogPanel }, Stack = new WorkbenchStack() };
 			section.Page.Controls.Add(section.Stack);
@@ -431,7 +431,7 @@ section.Disks.Items.Add(external ? "Выберите внешний носите
 					}
 				}
 				if (text.Width > 0) TextRenderer.DrawText(e.Graphics, label, e.Font, text, fore, single);
-				if (!edited && selected) using (Pen outerSeparator = new Pen(Ui.Accent)) e.Graphics.DrawLine(outerSeparator, e.Bounds.Left + 1, e.Bounds.Top + 4, e.Bounds.Left + 1, e.Bounds.Bottom - 4);
+				if (!edited && selected) using (Pen marker = new Pen(Ui.Accent)) e.Graphics.DrawLine(marker, e.Bounds.Left + 1, e.Bounds.Top + 4, e.Bounds.Left + 1, e.Bounds.Bottom - 4);
 			};
 			fit();
 			return combo;
@@ -475,7 +475,7 @@ if (section.ExternalOnly)
 				// The column is at least 166 px scaled by DPI and wide enough for the longest
 				// navigation title plus 40 px for the icon. It is capped at the larger of 160 px
 				// scaled and 29% of the panel width, e.g. 290 px in a 1000-px panel at 96 DPI.
-				float width = Math.Min(Math.Max((int)Math.Ceiling(166 * dpi / 96.0), sections.Max(delegate(Section s) { return TextRenderer.MeasureText(s.NavigationTitle, navigation.Font).Width + (int)Math.Ceiling(40 * dpi / 96.0); })), Math.Max((float)(int)Math.Ceiling(160 * dpi / 96.0), ClientSize.Width * 0.29F));
+				float width = Math.Min(Math.Max((int)Math.Ceiling(166 * dpi / 96.0), sections.Max(delegate(Section s) { return TextRenderer.MeasureText(s.NavigationTitle, navigation.Font).Width + (int)Math.Ceiling(40 * dpi / 96.0); })), Math.Max((float)Math.Ceiling(160 * dpi / 96.0), ClientSize.Width * 0.29F));
 				// The width is changed only when it differs by more than 1 px, so float rounding
 				// does not trigger repeated layouts.
 				if (Math.Abs(body.ColumnStyles[0].Width - width) > 1F) body.ColumnStyles[0].Width = width;
@@ -567,7 +567,7 @@ if (section.ExternalOnly)
 			button.Danger = section.ExternalOnly || text == "Исправить /f…";
 			// The first button in a row becomes primary, unless it is dangerous or is "Обновить".
 			// The GPU stress test is primary even though it follows the refresh button.
-			button.Primary = !button.Danger && ((!section.Actions.Controls.OfType<Button>().Any() && text != "Обновить") || (section.Kind == DriverBox.WorkbenchTool.Gpu && text == "Стресс-тест"));
+			button.Primary = !button.Danger && ((!section.Actions.Controls.OfType<Button>().Any() && text != "Обновить") || (section.Kind == WorkbenchTool.Gpu && text == "Стресс-тест"));
 			button.Margin = new Padding(0, 0, 6, 2);
 			section.Actions.Controls.Add(button);
 			if (help != null) tips.SetToolTip(button, help);
@@ -606,8 +606,8 @@ if (section.ExternalOnly)
 		/// <summary>
 		/// Throws an IOException with a message for the user; ActionButton catches it and shows it.
 		/// </summary>
-		private static DiskTools.Disk Disk(Section section) { return SelectedDisk(section) ?? throw new System.IO.IOException("Сначала выберите диск."); }
-		private static DiskTools.Volume Volume(Section section) { return SelectedVolume(section) ?? throw new System.IO.IOException("Выберите том с файловой системой и буквой диска."); }
+		private static DiskTools.Disk Disk(Section section) { return SelectedDisk(section) ?? throw new IOException("Сначала выберите диск."); }
+		private static DiskTools.Volume Volume(Section section) { return SelectedVolume(section) ?? throw new IOException("Выберите том с файловой системой и буквой диска."); }
 		/// <summary>
 		/// Switches the visible page and loads that section's journal into the shared output box.
 		/// It then refreshes buttons, header and device card. Memory limits are reread on every
@@ -742,7 +742,7 @@ private void UpdateDeviceCard(Section section)
 			bool vulkan = gpuApi.SelectedIndex == 1;
 			// gpuApi index 1 is Vulkan. found is written by the worker and read only in completed,
 			// which Run calls only after the task ran to completion.
-			Run("Чтение видеокарт…", delegate(System.Threading.CancellationToken token) { token.ThrowIfCancellationRequested(); found = vulkan ? ((System.Collections.IEnumerable)GpuWorker.ReadAdapters(token)).Cast<object>().ToArray() : ((System.Collections.IEnumerable)GpuTest.ReadAdapters()).Cast<object>().ToArray(); return "Видеокарт " + (vulkan ? "Vulkan" : "DirectX") + ": " + found.Length.ToString(); }, true, delegate
+			Run("Чтение видеокарт…", delegate(System.Threading.CancellationToken token) { token.ThrowIfCancellationRequested(); found = vulkan ? GpuWorker.ReadAdapters(token).Cast<object>().ToArray() : GpuTest.ReadAdapters().Cast<object>().ToArray(); return "Видеокарт " + (vulkan ? "Vulkan" : "DirectX") + ": " + found.Length.ToString(); }, true, delegate
 			{ gpuAdapters.Items.Clear(); foreach (object gpu in found) gpuAdapters.Items.Add(gpu); if (found.Length == 0) { gpuAdapters.Items.Add("Нет поддерживаемых аппаратных GPU"); gpuAdapters.SelectedIndex = 0; } else { int index = Array.FindIndex(found, delegate(object gpu) { GpuTest.Adapter direct = gpu as GpuTest.Adapter; if (direct != null && selected is GpuTest.Adapter && direct.Luid == ((GpuTest.Adapter)selected).Luid) return true; VulkanTest.Adapter vulkanItem = gpu as VulkanTest.Adapter; return vulkanItem != null && selected is VulkanTest.Adapter && VulkanTest.Same(vulkanItem, (VulkanTest.Adapter)selected); }); gpuAdapters.SelectedIndex = Math.Max(0, index); } gpuInventoryLoaded = true; }, false, false);
 		}
 		private void RunGpu()

@@ -31,7 +31,7 @@ namespace DriverBox
 		/// </summary>
 		private bool Confirm(DiskTools.Disk disk, string operation)
 		{
-			if (!DiskTools.CanOverwrite(disk)) throw new System.IO.IOException("Запись и форматирование разрешены только на внешнем незащищённом носителе.");
+			if (!DiskTools.CanOverwrite(disk)) throw new IOException("Запись и форматирование разрешены только на внешнем незащищённом носителе.");
 			using (Form form=new Form { Icon=Ui.LoadAppIcon(), Text="Удаление данных на внешнем носителе", StartPosition=FormStartPosition.CenterParent, ClientSize=new Size(640,420), MinimumSize=new Size(600,400), BackColor=Ui.DialogBack, ForeColor=Ui.DialogFore, Font=Font, AutoScaleMode=AutoScaleMode.Dpi })
 			{
 				Panel dialogScroll=new Panel { Dock=DockStyle.Fill, AutoScroll=true };
@@ -61,7 +61,7 @@ namespace DriverBox
 		{
 			// The volume is picked by FormatVolume; without exactly one volume, the IOException
 			// reaches ActionButton.
-			DiskTools.Disk disk=Disk(section); DiskTools.Volume volume=FormatVolume(section) ?? throw new System.IO.IOException("Для форматирования без выбора нужен один доступный раздел на внешнем диске.");
+			DiskTools.Disk disk=Disk(section); DiskTools.Volume volume=FormatVolume(section) ?? throw new IOException("Для форматирования без выбора нужен один доступный раздел на внешнем диске.");
 			if (!Confirm(disk,"ФОРМАТИРОВАНИЕ FAT32: "+volume+"\nВсе файлы этого тома будут потеряны.")) return;
 			Run("Форматирование FAT32…", token=> { DiskTools.FormatFat32(disk,volume,token,Percent); return "FAT32 создана. Обновите список дисков."; });
 		}
