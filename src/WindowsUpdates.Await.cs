@@ -11,11 +11,11 @@ namespace DriverBox
     {
         private static void Await(dynamic job, double minutes, Action<int> progress = null)
         {
-            var s = Stopwatch.StartNew();
+            var watch = Stopwatch.StartNew();
             while (!job.IsCompleted)
             {
                 // With minutes = 0.5 and 250 ms sleeps, about 120 polls run before the abort.
-                if (s.Elapsed > TimeSpan.FromMinutes(minutes))
+                if (watch.Elapsed > TimeSpan.FromMinutes(minutes))
                 {
                     job.RequestAbort();
                     throw new TimeoutException("Превышено время операции Windows Update.");

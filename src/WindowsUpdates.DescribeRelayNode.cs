@@ -13,7 +13,7 @@ namespace DriverBox
 {
     internal static partial class WindowsUpdates
     {
-        private static WindowsUpdates.RelayNode DescribeRelayNode(dynamic update)
+        private static RelayNode DescribeRelayNode(dynamic update)
         {
             Guid guid;
             if (!Safe(update))
@@ -21,7 +21,7 @@ namespace DriverBox
             if (!(bool)update.EulaAccepted)
                 throw new WuaRelay.UnavailableException("Условия пакета не приняты пользователем.");
             dynamic identity = update.Identity;
-            WindowsUpdates.RelayNode relayNode = new WindowsUpdates.RelayNode();
+            RelayNode relayNode = new RelayNode();
             try
             {
                 // UpdateID must parse as a GUID; storing it in "D" form gives one canonical
@@ -47,17 +47,17 @@ namespace DriverBox
                     throw new WuaRelay.UnavailableException("Слишком много файлов WUA.");
                 for (int index = 0; index < (int)downloadContents.Count; ++index)
                 {
-                    dynamic obj = downloadContents.Item(index);
+                    dynamic content = downloadContents.Item(index);
                     try
                     {
-                        if ((bool)obj.IsDeltaCompressedContent)
+                        if ((bool)content.IsDeltaCompressedContent)
                             continue;
-                        string str;
+                        string url;
                         try
                         {
                             // Only an IOException from NormalizeUrl becomes UnavailableException;
                             // other exceptions propagate unchanged.
-                            str = WuaRelay.NormalizeUrl(Convert.ToString(obj.DownloadUrl));
+                            url = WuaRelay.NormalizeUrl(Convert.ToString(content.DownloadUrl));
                         }
                         catch (IOException)
                         {
@@ -66,12 +66,12 @@ namespace DriverBox
 
                         // The comparison is ordinal, so addresses differing only in letter case
                         // are both kept.
-                        if (!relayNode.Files.Contains(str, StringComparer.Ordinal))
-                            relayNode.Files.Add(str);
+                        if (!relayNode.Files.Contains(url, StringComparer.Ordinal))
+                            relayNode.Files.Add(url);
                     }
                     finally
                     {
-                        Release(obj);
+                        Release(content);
                     }
                 }
             }
@@ -82,7 +82,7 @@ namespace DriverBox
 
             // Ordinal sorting makes the list order independent of the order WUA enumerates
             // contents.
-            relayNode.Files.Sort((IComparer<string>)StringComparer.Ordinal);
+            relayNode.Files.Sort(StringComparer.Ordinal);
             return relayNode;
         }
     }

@@ -8,7 +8,7 @@
  * Reboot flag.
  */
 using System;
-using DI = System.IO;
+using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using System.Diagnostics;
@@ -25,7 +25,7 @@ namespace DriverBox
             // Parsing to a Guid before the ID is joined into the search criteria means only a
             // canonical GUID string reaches the query text, so quotes or extra clauses in updateId
             // cannot change it.
-            if (!Guid.TryParse(updateId, out id)) throw new DI.IOException("Неверный идентификатор Windows Update.");
+            if (!Guid.TryParse(updateId, out id)) throw new IOException("Неверный идентификатор Windows Update.");
 
             // These start as null outside the try so the finally can release whichever objects
             // were actually created.
@@ -35,7 +35,7 @@ namespace DriverBox
             // Stays false until installation starts and is passed to IsDownloadTransportFailure by
             // the outer filter, so the same exception may be classified differently before and
             // after that point.
-            bool callbackDownload = false;
+            bool installationStarted = false;
             try
             {
                 session = Create("Microsoft.Update.Session");
@@ -51,14 +51,14 @@ namespace DriverBox
                 search = null;
                 // ResultCode 2 is the value this method treats as success, as the Ok flag at the
                 // end shows; any other value stops the method before the update is touched.
-                if ((int)result.ResultCode != 2) throw new DI.IOException("Windows Update не завершил повторную проверку применимости.");
+                if ((int)result.ResultCode != 2) throw new IOException("Windows Update не завершил повторную проверку применимости.");
                 updates = result.Updates;
                 // Zero means the update no longer matches the criteria; more than one is rejected
                 // as well.
-                if ((int)updates.Count != 1) throw new DI.IOException("Обновление больше не применимо к этому компьютеру.");
+                if ((int)updates.Count != 1) throw new IOException("Обновление больше не применимо к этому компьютеру.");
 
                 update = updates.Item(0);
-                if (!Safe(update)) throw new DI.IOException("Firmware/BIOS или неизвестный тип обновления исключён.");
+                if (!Safe(update)) throw new IOException("Firmware/BIOS или неизвестный тип обновления исключён.");
 
                 // Without an acceptEula delegate, an unaccepted licence always ends with Code -3
                 // rather than an exception, and nothing is downloaded.
@@ -116,7 +116,7 @@ namespace DriverBox
                             // The fallback is refused while the agent might still be writing its
                             // cache.
                             if (!download.IsCompleted)
-                                throw new DI.IOException("WUA не остановил загрузку. Резерв отложен, чтобы не повредить кэш.", firstDownload);
+                                throw new IOException("WUA не остановил загрузку. Резерв отложен, чтобы не повредить кэш.", firstDownload);
                             dynamic report = null;
                             try
                             {
@@ -132,7 +132,7 @@ namespace DriverBox
                                     {
                                         int cancelCode = (int)cancelResult.HResult;
                                         if (cancelCode != 0 && cancelCode != unchecked((int)0x8024000B) && cancelCode != unchecked((int)0x80004004) && !IsDownloadTransportFailure(new COMException("WUA", cancelCode), false))
-                                            throw new DI.IOException("WUA остановил загрузку с ошибкой проверки или доступа: 0x" + cancelCode.ToString("X8"));
+                                            throw new IOException("WUA остановил загрузку с ошибкой проверки или доступа: 0x" + cancelCode.ToString("X8"));
                                     }
                                     finally
                                     {
@@ -142,7 +142,7 @@ namespace DriverBox
                                 catch (COMException cancelled)
                                 {
                                     if (cancelled.ErrorCode != unchecked((int)0x8024000B) && cancelled.ErrorCode != unchecked((int)0x80004004) && !IsDownloadTransportFailure(cancelled, false))
-                                        throw new DI.IOException("WUA не завершил загрузку безопасно.", cancelled);
+                                        throw new IOException("WUA не завершил загрузку безопасно.", cancelled);
                                 }
                             }
                             finally
@@ -168,7 +168,7 @@ namespace DriverBox
                             // the first failure is rethrown wrapped, so the caller sees the
                             // original transport error.
                             try { PrepareRelayPayload(update, progress); }
-                            catch (WuaRelay.UnavailableException relay) { if (progress != null) progress("Резерв WUA недоступен: " + relay.Message, 0); throw new WindowsUpdates.DownloadTransportException(firstDownload); }
+                            catch (WuaRelay.UnavailableException relay) { if (progress != null) progress("Резерв WUA недоступен: " + relay.Message, 0); throw new DownloadTransportException(firstDownload); }
                         }
                     }
                 }
@@ -179,7 +179,7 @@ namespace DriverBox
                 installer.AllowSourcePrompts = false;
                 // Set before installation so that failures from here on are classified with the
                 // install-phase flag.
-                callbackDownload = true;
+                installationStarted = true;
                 install = installer.BeginInstall(new WuaCallback(), new WuaCallback(), null);
                 // The delegate checks progress for null itself, so Await is always given a
                 // non-null callback.
@@ -190,11 +190,11 @@ namespace DriverBox
                 // only reported, never acted on here.
                 return new InstallResult { Ok = (int)updateResult.ResultCode == 2, Code = (int)updateResult.HResult, Reboot = (bool)operation.RebootRequired, Output = "Windows Update: " + updateResult.ResultCode + ", HRESULT " + updateResult.HResult };
             }
-            catch (Exception ex) when (IsDownloadTransportFailure(ex, callbackDownload))
+            catch (Exception ex) when (IsDownloadTransportFailure(ex, installationStarted))
             {
                 // Wrapping gives callers one exception type for transport failures from any phase;
                 // other exceptions pass through unchanged.
-                throw new WindowsUpdates.DownloadTransportException(ex);
+                throw new DownloadTransportException(ex);
             }
             finally
             {

@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-#region DriverBox.Core/WindowsUpdates.cs
 namespace DriverBox {
 	internal static partial class WindowsUpdates {
 		private static void CollectRelayNodes(dynamic update, List<RelayNode> nodes, int depth) {
@@ -41,4 +40,3 @@ namespace DriverBox {
 		}
 	}
 }
-#endregion

@@ -36,19 +36,19 @@ internal static partial class WindowsUpdates
 		{
 			return false;
 		}
-		dynamic val = update.BundledUpdates;
+		dynamic children = update.BundledUpdates;
 		try
 		{
-			if ((int)val.Count > 64)
+			if ((int)children.Count > 64)
 			{
 				return false;
 			}
-			for (int i = 0; i < (int)val.Count; i++)
+			for (int i = 0; i < (int)children.Count; i++)
 			{
-				dynamic val2 = val.Item(i);
+				dynamic child = children.Item(i);
 				try
 				{
-					if (!SafeNode(val2, depth + 1, ref nodes))
+					if (!SafeNode(child, depth + 1, ref nodes))
 					{
 						return false;
 					}
@@ -57,13 +57,13 @@ internal static partial class WindowsUpdates
 				{
 					// This release and the collection's release both sit in finally blocks, so
 					// early returns still free the COM objects.
-					Release(val2);
+					Release(child);
 				}
 			}
 		}
 		finally
 		{
-			Release(val);
+			Release(children);
 		}
 		return true;
 	}
