@@ -25,9 +25,9 @@ namespace DriverBox {
                 // searchable even when both lists are null.
                 var ids = string.Join(" ", (d.HardwareIds ?? new List<string>()).Concat(d.CompatibleIds ?? new List<string>())) + " " + d.PrimaryId;
                 var text = (d.Name + " " + d.Manufacturer + " " + ids).ToLowerInvariant();
-                var tok = Kind(d, text);
+                var prefixes = Kind(d, text);
                 // A device whose type can't be classified gets no suggestions at all.
-                if (tok == null) continue;
+                if (prefixes == null) continue;
                 var vendor = Vendor(text);
                 foreach (var a in archives ?? Enumerable.Empty<DriverArchiveRecord>()) {
                     if (!a.Enabled) continue;
@@ -36,17 +36,17 @@ namespace DriverBox {
                     // the tag must be followed by an underscore or a dot.
                     if (Regex.IsMatch(name, "(?:-|_)XP(?:_|\\.)", RegexOptions.IgnoreCase)) continue;
                     var rest = name.StartsWith("DP_", StringComparison.OrdinalIgnoreCase) ? name.Substring(3) : name;
-                    // tok is an alternation such as "LAN|Net", so the pattern becomes
+                    // prefixes is an alternation such as "LAN|Net", so the pattern becomes
                     // ^(?:LAN|Net)(?:[_-]|\.). "DP_LAN_Realtek.7z" matches through rest
                     // "LAN_Realtek.7z", but "LANx.7z" does not.
-                    if (!Regex.IsMatch(rest, "^(?:" + tok + ")(?:[_-]|\\.)", RegexOptions.IgnoreCase)) continue;
-                    var artifactVendor = Vendor(rest.ToLowerInvariant());
+                    if (!Regex.IsMatch(rest, "^(?:" + prefixes + ")(?:[_-]|\\.)", RegexOptions.IgnoreCase)) continue;
+                    var archiveVendor = Vendor(rest.ToLowerInvariant());
                     // An archive naming a different vendor is dropped, and so is one naming a
                     // vendor when the device has none. A vendor-neutral archive is kept for any
                     // device.
-                    if (artifactVendor != null && vendor != null && artifactVendor != vendor) continue;
-                    if (artifactVendor != null && vendor == null) continue;
-                    bool vendorMatch = artifactVendor != null && artifactVendor == vendor;
+                    if (archiveVendor != null && vendor != null && archiveVendor != vendor) continue;
+                    if (archiveVendor != null && vendor == null) continue;
+                    bool vendorMatch = archiveVendor != null && archiveVendor == vendor;
                     result.Add(new DriverArchiveSuggestion {
                         Device = d,
                         Archive = a,

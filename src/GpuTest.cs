@@ -91,7 +91,7 @@ void main(uint3 id : SV_DispatchThreadID) {
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate int ReadDesc(IntPtr self, out AdapterDesc desc);
         [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate int EnumAdapter(IntPtr self, uint index, out IntPtr adapter);
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate nint BlobPointer(nint self);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr BlobPointer(IntPtr self);
         [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate UIntPtr BlobSize(IntPtr self);
         [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate int CreateShader(IntPtr self, IntPtr bytes, UIntPtr length, IntPtr classes, out IntPtr shader);
         [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate int CreateBuffer(IntPtr self, ref BufferDesc desc, IntPtr initial, out IntPtr buffer);
@@ -364,11 +364,11 @@ void main(uint3 id : SV_DispatchThreadID) {
             /// </summary>
             public string Run(string name, int seconds, CancellationToken token, Action<Progress> progress)
             {
-                Stopwatch stop = Stopwatch.StartNew(); long dispatches = 0; int batch = 1;
+                Stopwatch watch = Stopwatch.StartNew(); long dispatches = 0; int batch = 1;
                 // Starting at -1000 makes the first completed batch report progress immediately.
                 // After that, reports come at most every 200 ms.
                 long lastProgress = -1000;
-                while (stop.Elapsed.TotalSeconds < seconds)
+                while (watch.Elapsed.TotalSeconds < seconds)
                 {
                     token.ThrowIfCancellationRequested();
                     Stopwatch period = Stopwatch.StartNew();
@@ -377,12 +377,12 @@ void main(uint3 id : SV_DispatchThreadID) {
                     for (int i = 0; i < batch; i++) { token.ThrowIfCancellationRequested(); dispatch(context, Elements / 64, 1, 1); }
                     Wait(token); dispatches += batch;
                     batch = NextBatch(batch, period.Elapsed.TotalMilliseconds);
-                    if (stop.ElapsedMilliseconds - lastProgress >= 200)
+                    if (watch.ElapsedMilliseconds - lastProgress >= 200)
                     {
-                        lastProgress = stop.ElapsedMilliseconds;
+                        lastProgress = watch.ElapsedMilliseconds;
                         // For example, 15 s into a 60 s run gives 25%. The value is capped at 99
                         // until verification succeeds.
-                        if (progress != null) progress(new Progress { Percent = Math.Min(99, (int)(stop.Elapsed.TotalSeconds * 100d / seconds)), Seconds = stop.Elapsed.TotalSeconds, Dispatches = dispatches });
+                        if (progress != null) progress(new Progress { Percent = Math.Min(99, (int)(watch.Elapsed.TotalSeconds * 100d / seconds)), Seconds = watch.Elapsed.TotalSeconds, Dispatches = dispatches });
                     }
                 }
                 token.ThrowIfCancellationRequested();
@@ -396,8 +396,8 @@ void main(uint3 id : SV_DispatchThreadID) {
                 finally { Method<UnmapResource>(context, 15)(context, staging, 0); }
                 // A failing status from the device fails the run even when every value matched.
                 Check(Method<StatusCall>(device, 39)(device), "Состояние драйвера GPU");
-                if (progress != null) progress(new Progress { Percent = 100, Seconds = stop.Elapsed.TotalSeconds, Dispatches = dispatches });
-                return "Видеокарта: " + name + "\r\nВычислительный тест DirectX 11: " + stop.Elapsed.TotalSeconds.ToString("F1") + " с; завершено заданий: " + dispatches + ".\r\nПроверено " + Elements + " результатов: расхождений и сброса драйвера не обнаружено.\r\nЭто вычислительная нагрузка, не тест всей видеопамяти или графических артефактов. Температура и процент загрузки не измерялись.";
+                if (progress != null) progress(new Progress { Percent = 100, Seconds = watch.Elapsed.TotalSeconds, Dispatches = dispatches });
+                return "Видеокарта: " + name + "\r\nВычислительный тест DirectX 11: " + watch.Elapsed.TotalSeconds.ToString("F1") + " с; завершено заданий: " + dispatches + ".\r\nПроверено " + Elements + " результатов: расхождений и сброса драйвера не обнаружено.\r\nЭто вычислительная нагрузка, не тест всей видеопамяти или графических артефактов. Температура и процент загрузки не измерялись.";
             }
             /// <summary>
             /// Calls context slots 110 and 111 (111 is the same flush used by Wait), then releases

@@ -145,7 +145,7 @@ namespace DriverBox
                         // INF hash. Example: installed 1.2 with entries 1.1, 1.5 and 1.3 gives
                         // 1.5.
                         if ((item.architectures ?? new string[0]).Contains(os.Arch) && Version.TryParse(item.version, out v) && v > bestVersion &&
-                            System.Text.RegularExpressions.Regex.IsMatch(item.inf_sha256 ?? "", "^[a-f0-9]{64}$")) { best = item; bestVersion = v; }
+                            Regex.IsMatch(item.inf_sha256 ?? "", "^[a-f0-9]{64}$")) { best = item; bestVersion = v; }
                     }
                     if (best != null) return new InfPackage {
                         ServerRange = best, Version = bestVersion, VersionText = best.version,
@@ -224,7 +224,7 @@ namespace DriverBox
                         string partial = archive + ".partial";
                         try
                         {
-                            using (var resp = Open(System.Uri.EscapeDataString(e.archive), e.offset, e.length))
+                            using (var resp = Open(Uri.EscapeDataString(e.archive), e.offset, e.length))
                             {
                                 route = "Прямая загрузка · хранилище DriverBox";
                                 device.DownloadRoute = route; if (log != null) log(route + ": " + device.Name);
@@ -265,23 +265,23 @@ namespace DriverBox
                     // For a selected entry, only packages whose INF hash equals the one in that
                     // entry are considered.
                     var selectedArchiveMatches = selected == null ? packages : packages.Where(p => p.InfSha256 == selected.inf_sha256).ToList();
-                    var box = Installer.ChooseBestCompatible(selectedArchiveMatches, device, log);
+                    var best = Installer.ChooseBestCompatible(selectedArchiveMatches, device, log);
                     // When no package is compatible, the search moves to the next candidate
                     // without logging a rejection.
-                    if (box == null) continue;
+                    if (best == null) continue;
                     // Automatic driver search must install a compatible package whose embedded version
                     // is newer; an equal or older version is skipped. An entry the user selected is
                     // not held to this.
-                    if (updatesOnly && selected == null && (!Version.TryParse(device.CurrentVer, out Version currentVersion) || box.Version == null || box.Version <= currentVersion)) continue;
+                    if (updatesOnly && selected == null && (!Version.TryParse(device.CurrentVer, out Version currentVersion) || best.Version == null || best.Version <= currentVersion)) continue;
                     // If the driver was chosen from the index, reject any archive whose embedded INF
                     // does not carry that same version.
-                    if (selected != null && box.VersionText != selected.version) throw new IOException("Версия пакета не соответствует выбранному обновлению.");
+                    if (selected != null && best.VersionText != selected.version) throw new IOException("Версия пакета не соответствует выбранному обновлению.");
                     // Device fields and the archive path are set only after every check has
                     // passed.
                     device.Source = "Сервер DriverBox";
                     device.DownloadRoute = route;
-                    box.DownloadArchive = archive;
-                    return box;
+                    best.DownloadArchive = archive;
+                    return best;
                 }
                 catch (Exception ex)
                 {

@@ -171,16 +171,16 @@ internal static class StartupManager
     }
   }
   catch(ManagementException e){warning?.Invoke("Службы: "+e.Message);}
-  dynamic service2=null,root=null;
+  dynamic scheduler=null,root=null;
   try{
-   service2=Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service"));service2.Connect();root=service2.GetFolder("\\");
+   scheduler=Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service"));scheduler.Connect();root=scheduler.GetFolder("\\");
    // A limit hit in ReadTasks throws IOException. It is caught here, so the entries gathered
    // before that point are kept.
    ReadTasks(root,entries,includeWindows,Stopwatch.StartNew(),0,warning);
   }
   catch(COMException e){warning?.Invoke("Планировщик: "+e.Message);}
   catch(IOException e){warning?.Invoke("Планировщик: "+e.Message);}
-  finally{Release(root);Release(service2);}
+  finally{Release(root);Release(scheduler);}
   // Duplicates with the same kind, location and value name keep their first occurrence. Shell
   // entries sort first because true orders above false in a descending sort, then entries sort by
   // kind and by name.
