@@ -236,10 +236,10 @@ var smart = NewSection(WorkbenchTool.Smart, "SMART и здоровье", null, t
 			// is enabled only after a successful read for the selected disk.
 			Add(smart, "Отчёт…", delegate { using (var report = SmartWindow(Disk(smart), smart.Report)) { report.ShowDialog(this); } }, delegate { return smart.Report != null; });
 
-var testing = NewSection(WorkbenchTool.Disk, "Скорость диска", null, true, true, false);
-			Field(testing, "Объём, МиБ", megabytes);
-			Add(testing, "Чтение…", delegate { ReadBenchmark(testing); }, delegate { return SelectedVolume(testing) != null && SelectedVolume(testing).Letter != null; }, "Чтение существующего файла. Может использоваться кэш Windows.");
-			Add(testing, "Запись + чтение…", delegate { Benchmark(testing); }, delegate { return SelectedVolume(testing) != null && SelectedVolume(testing).Letter != null; }, "Тест с отдельным временным файлом в выбранной папке.");
+var diskSpeed = NewSection(WorkbenchTool.Disk, "Скорость диска", null, true, true, false);
+			Field(diskSpeed, "Объём, МиБ", megabytes);
+			Add(diskSpeed, "Чтение…", delegate { ReadBenchmark(diskSpeed); }, delegate { return SelectedVolume(diskSpeed) != null && SelectedVolume(diskSpeed).Letter != null; }, "Чтение существующего файла. Может использоваться кэш Windows.");
+			Add(diskSpeed, "Запись + чтение…", delegate { Benchmark(diskSpeed); }, delegate { return SelectedVolume(diskSpeed) != null && SelectedVolume(diskSpeed).Letter != null; }, "Тест с отдельным временным файлом в выбранной папке.");
 
 var cpu = NewSection(WorkbenchTool.Cpu, "Процессор", null, false, false, false);
 			Field(cpu, "Секунды", seconds); Field(cpu, "Потоки", threads);

@@ -43,7 +43,7 @@ namespace DriverBox
 			public string NavigationTitle { get { return Kind == WorkbenchTool.Memory ? "Память" : (Kind == WorkbenchTool.Smart ? "SMART" : (Kind == WorkbenchTool.Repair ? "Проверка / ремонт" : (Kind == WorkbenchTool.Format ? "FAT32" : Title))); } }
 			public override string ToString() { return Title; }
 		}
-		private void Run(string name, Func<System.Threading.CancellationToken, string> work, bool allowCancel=true, Action completed=null, bool revealJournal=false, bool showResult=true, Action finished=null)
+		private void Run(string name, Func<CancellationToken, string> work, bool allowCancel=true, Action completed=null, bool revealJournal=false, bool showResult=true, Action finished=null)
 		{
 			// Only one operation at a time: a call while busy here or globally returns silently.
 			if (IsRunning || globallyBusy()) return;

@@ -28,7 +28,7 @@ internal static partial class WindowsUpdates
 		name = Convert.ToString(update.Title);
 		driverClass = Convert.ToString(update.DriverClass);
 		hardwareId = Convert.ToString(update.DriverHardwareID);
-		if ((int)update.Type != 2 || string.IsNullOrWhiteSpace(hardwareId))
+		if (string.IsNullOrWhiteSpace(hardwareId))
 		{
 			return false;
 		}
