@@ -52,7 +52,7 @@ namespace DriverBox
                     // If attribute bit 0x80 is set, the name is decoded as strict UTF-8, which
                     // throws on invalid bytes. Otherwise it uses code page 1252. Backslashes
                     // become slashes so that SafeRelative and the duplicate set see one form.
-                    string name = ((attr & 0x80) != 0 ? (Encoding)new UTF8Encoding(false, true) : Encoding.GetEncoding(1252)).GetString(raw.ToArray()).Replace('\\', '/');
+                    string name = ((attr & 0x80) != 0 ? new UTF8Encoding(false, true) : Encoding.GetEncoding(1252)).GetString(raw.ToArray()).Replace('\\', '/');
                     // The limit is 2 GiB and is checked after each addition. Because total is a
                     // long, 10000 entries of up to 4 GiB each cannot overflow it. Duplicates are
                     // compared case-insensitively, so "A.inf" and "a.inf" collide.

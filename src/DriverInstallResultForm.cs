@@ -16,7 +16,7 @@ namespace DriverBox {
             Icon = Ui.LoadAppIcon();
             Text = title;
             Font = new Font("Segoe UI", 10); StartPosition = FormStartPosition.CenterParent;
-            ClientSize = new System.Drawing.Size(430,160); FormBorderStyle = FormBorderStyle.FixedDialog;
+            ClientSize = new Size(430,160); FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false; MinimizeBox = false; BackColor = Ui.DialogBack; ForeColor = Ui.DialogFore;
             AutoScaleMode = AutoScaleMode.Dpi;
             var root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 1, RowCount = 2 };

@@ -683,7 +683,7 @@ private void UpdateDeviceCard(Section section)
 					// the reserve is shown in MiB.
 					section.Result.Device("Оперативная память", new[] { "Установлено|" + (info.Total / 1073741824.0).ToString("F1") + " ГиБ",
 						"Доступно|" + (info.Available / 1073741824.0).ToString("F1") + " ГиБ", "Для теста|" + info.MaximumMiB.ToString() + " МиБ",
-						"Занято|" + (((info.Total - info.Available) / 1073741824.0)).ToString("F1") + " ГиБ", "Резерв|" + (info.Reserve / 1048576L).ToString() + " МиБ",
+						"Занято|" + ((info.Total - info.Available) / 1073741824.0).ToString("F1") + " ГиБ", "Резерв|" + (info.Reserve / 1048576L).ToString() + " МиБ",
 						"Выбрано|" + ramMegabytes.Value.ToString() + " МиБ" });
 				}
 				catch { section.Result.Device("Оперативная память", new[] { "Объём|нет данных", "Режим|Запись + чтение", "Резерв|Для Windows" }); }

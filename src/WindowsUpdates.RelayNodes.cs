@@ -21,8 +21,7 @@ namespace DriverBox {
 				if (childCount > 64) throw new WuaRelay.UnavailableException("Слишком много компонентов WUA.");
 				// Only an empty leaf is checked; containers get their files from children.
 				if (node.Files.Count == 0 && (int)children.Count == 0) {
-					bool fullyDownloaded = (bool)update.IsDownloaded;
-					if (!fullyDownloaded) throw new WuaRelay.UnavailableException("WUA не предоставил полный CAB для этого пакета.");
+					if (!(bool)update.IsDownloaded) throw new WuaRelay.UnavailableException("WUA не предоставил полный CAB для этого пакета.");
 				}
 				for (int i = 0; i < (int)children.Count; i++) {
 					dynamic child = children.Item(i);
